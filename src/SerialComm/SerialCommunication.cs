@@ -43,6 +43,18 @@ namespace SerialComm
         public const byte COMM_CMD_OPERATION_RESULT_FW_UPDATE_OPEN = 0xFB;
         public const byte COMM_CMD_OPERATION_RESULT_LOCAL_PROGRAMMING = 0xFA;
 
+        public enum OperationCodes : byte
+        {
+            GET_DBG_ACCESS = COMM_CMD_OPER_START_PROG,
+            RESET_DEVICE = COMM_CMD_OPER_REBOOT
+        }
+
+        public enum OperationResults : byte
+        {
+            SUCCESS = COMM_CMD_OPER_RESULT_OK,
+            SUCCESS_ALREADY = COMM_CMD_OPERATION_RESULT_SESSION_OPEN
+        }
+
         //Internal memory address
         public const uint SPI_FLASH_FW_UPDATE_BASE_ADDRESS = 0x80F80000;
 

@@ -10,12 +10,16 @@ import os
 import pty
 import signal
 import sys
+import time
 import tty
 
 CMD_GET_VERSION = 0x00
 CMD_READ_MEMORY = 0x01
 CMD_WRITE_MEMORY = 0x02
 CMD_PERFORM_OPERATION = 0x03
+CMD_GET_EVENT_LOG_INFO = 0x04
+CMD_SET_DATETIME = 0x05
+CMD_READ_REAL_TIME_STATUS = 0x06
 
 OPER_START_PROG = 0x01
 OPER_REBOOT = 0x04
@@ -93,6 +97,8 @@ class Device:
         self.pin = args.pin.encode("ascii")
         self.flash = {}
         self.session = False
+        self.events = []
+        self.clock, self.clock_set_at = 0, time.monotonic()
 
     def handle(self, req):
         """Returns (reply, log line) for a decoded request, or (None, log line) to stay silent."""
@@ -113,6 +119,19 @@ class Device:
             return self.write_memory(req)
         if cmd == CMD_PERFORM_OPERATION and req[1] == 10:
             return self.perform_operation(req[2], req[3:9])
+        if cmd == CMD_GET_EVENT_LOG_INFO:
+            count = len(self.events)
+            return (packet([0xFB, 15], *(n.to_bytes(4, "little") for n in (count, min(count, 1), count))),
+                    "GetEventLogInfo -> %d records" % count)
+        if cmd == CMD_SET_DATETIME and req[1] == 7:
+            self.clock, self.clock_set_at = int.from_bytes(req[2:6], "little"), time.monotonic()
+            self.events.append("clock set")
+            return packet([0xFA, 4, 0x00]), "SetDateTime %d -> OK" % self.clock
+        if cmd == CMD_READ_REAL_TIME_STATUS:
+            now = self.clock + int(time.monotonic() - self.clock_set_at)
+            status = (now & 0xFFFFFFFF).to_bytes(4, "little") + bytes([self.session])
+            return (packet([0xF9, 5], len(status).to_bytes(2, "little")) + packet(status),
+                    "ReadRealTimeStatus -> clock %d, session %s" % (now, "open" if self.session else "closed"))
         return None, "command 0x%02X -> unknown, no reply" % cmd
 
     def write_reply(self, result):
@@ -137,9 +156,11 @@ class Device:
             result, text = OPER_RESULT_SESSION_OPEN, "SUCCESS_ALREADY (session open)"
         elif operation == OPER_START_PROG:
             self.session = True
+            self.events.append("installer session opened")
             result, text = OPER_RESULT_OK, "SUCCESS (session opened)"
         elif operation == OPER_REBOOT:
             self.session = False
+            self.events.append("restart")
             result, text = OPER_RESULT_OK, "SUCCESS (restarted, session closed)"
         else:
             result, text = OPER_RESULT_NOT_SUPPORTED, "NOT_SUPPORTED"

@@ -1,8 +1,9 @@
 /*
  * Stand-in for the modem lines of a real serial port, for running the program against the
  * device stand-in (fcom_device.py) on a pseudo-terminal. Loaded with LD_PRELOAD, it makes the
- * modem-line ioctls that a pty refuses with ENOTTY report success, so that Mono can open the
- * pty with DtrEnable set. Every other call goes to the real ioctl unchanged.
+ * modem-line ioctls that a pty refuses with ENOTTY report success, so that Mono's SerialPort
+ * can open the pty (the form also sets DtrEnable). Every other call goes to the real ioctl
+ * unchanged.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>

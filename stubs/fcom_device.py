@@ -107,6 +107,9 @@ class Device:
                 return self.write_reply(WRITE_RESULT_CRC_ERROR), "WriteMemory -> CRC_ERROR (header)"
             return None, "request %s -> header CRC wrong, no reply" % req[:16].hex()
         cmd = req[0]
+        layout = req[1] + int.from_bytes(req[2:4], "little") + 1 if cmd == CMD_WRITE_MEMORY else req[1]
+        if len(req) != layout:
+            return None, "request %s -> %d bytes, its layout says %d, no reply" % (req[:16].hex(), len(req), layout)
         if cmd == CMD_GET_VERSION:
             return (packet([0xFF, 21], self.signature, self.version, self.boot),
                     "GetVersion -> %s %s" % (self.signature.decode(), ".".join(map(str, self.version))))

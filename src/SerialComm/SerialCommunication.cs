@@ -338,7 +338,7 @@ namespace SerialComm
 
             if (serialPort != null)
             {
-                if (SerialCommunication.EncodeAndSendByte(cmd, Convert.ToUInt16((14 + count + 1)), serialPort))
+                if (SerialCommunication.EncodeAndSendByte(cmd, Convert.ToUInt16((pktLen + count + 1)), serialPort))
                 {
                     totalRec = SerialCommunication.WaitPanelReplyAndDecode(ref responseBuffer, serialPort, 2000);
                 }
@@ -420,10 +420,9 @@ namespace SerialComm
             if (serialPort != null)
             {
                 // From here pktLen is the expected reply length: a 3-byte frame plus three
-                // little-endian UInt32 values. The request was already built with length 3, and
-                // that length is still what gets sent.
+                // little-endian UInt32 values. The request goes out with its own length, byte 1.
                 pktLen = 12 + 3;
-                if ((SerialCommunication.EncodeAndSendByte(cmd, pktLen, serialPort)))
+                if ((SerialCommunication.EncodeAndSendByte(cmd, cmd[1], serialPort)))
                 {
                     totalRec = SerialCommunication.WaitPanelReplyAndDecode(ref responseBuffer, serialPort, 2000);
                 }

@@ -144,7 +144,7 @@ class Device:
         count, address = int.from_bytes(req[2:4], "little"), int.from_bytes(req[4:8], "little")
         data = req[9:9 + count]
         line = "WriteMemory 0x%08X %d -> " % (address, count)
-        if len(req) < 9 + count + 1 or req[9 + count] != crc8(data):
+        if req[9 + count] != crc8(data):
             return self.write_reply(WRITE_RESULT_CRC_ERROR), line + "CRC_ERROR"
         if not self.session:
             return self.write_reply(WRITE_RESULT_SESSION_CLOSED), line + "SESSION_CLOSED"

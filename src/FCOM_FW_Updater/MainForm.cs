@@ -95,7 +95,7 @@ namespace FCOM_FW_Updater
 					
 					uint size = fwFirstProtectedField;
 					byte[] crc = new byte[4];
-					Array.Copy(firstSector, 0x003C, crc, 0, crc.Length);
+					Array.Copy(firstSector, SerialComm.SerialCommunication.BUILD_INFO_CRC_OFFSET, crc, 0, crc.Length);
 					
 					// Starts at all ones and is inverted once after the loop. Each block passes in
 					// the previous value.
@@ -327,7 +327,7 @@ namespace FCOM_FW_Updater
 		private bool WriteFirmware()
 		{
 			uint nWritten = 0;
-			byte[] inData = new byte[512];
+			byte[] inData = new byte[readwriteLen];
 			bool result = false;
 			
 			using (Stream resStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FW_app_crypt.bin"))

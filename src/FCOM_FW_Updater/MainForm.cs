@@ -368,7 +368,7 @@ namespace FCOM_FW_Updater
 						nWritten += readwriteLen;
 						// With Maximum 100 and nWritten 228416 the bar shows 50. At completion 100
 						// % 100 wraps it to 0.
-						prgBar.Value = (int)Convert.ToInt16(((prgBar.Maximum * nWritten) / fwBinSize) % prgBar.Maximum);
+						prgBar.Value = Convert.ToInt16(((prgBar.Maximum * nWritten) / fwBinSize) % prgBar.Maximum);
 						Application.DoEvents();
 					}
 					
@@ -428,7 +428,7 @@ namespace FCOM_FW_Updater
 					}
 					
 					tot += realSize;
-					prgBar.Value = (int)Convert.ToInt16(((prgBar.Maximum * tot) / binSize) % prgBar.Maximum);
+					prgBar.Value = Convert.ToInt16(((prgBar.Maximum * tot) / binSize) % prgBar.Maximum);
 					Application.DoEvents();
 				}
 				
